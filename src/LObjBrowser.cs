@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class LObjBrowser : MonoBehaviour
+{
+    public void exitObj()
+    {
+        this.gameObject.SetActive(false);
+    }
+}

@@ -1,0 +1,27 @@
+/*
+ * Keeps an inspector-assigned quiz list object and course id, with OpenQuizList as the component's
+ * public hook for the list.
+ */
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public class TriggerQuizList : MonoBehaviour
+{
+    [SerializeField] private GameObject quizList;
+    [SerializeField] private int courseID; // the course ID of the quiz list
+    // Start is called before the first frame update
+    void Start()
+    {
+        
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        
+    }
+
+    public void OpenQuizList()
+    {
+    }
+}
