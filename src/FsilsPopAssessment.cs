@@ -45,6 +45,7 @@ public class FsilsPopAssessment : MonoBehaviour
     private int currentQuestionIndex;
 
     private void Awake() {
+        SetupQuestionNavigationButtons();
     }
 
     public void ExitFsilsAssessment() {

@@ -27,6 +27,7 @@ public class MyNetworkManager : NetworkManager
 
     public override void Awake()
     {
+        ApplyPlatformDefaults();
         base.Awake();
     }
     /// <summary>

@@ -1,6 +1,6 @@
 /*
- * Keeps an inspector-assigned quiz list object and course id, with OpenQuizList as the component's
- * public hook for the list.
+ * Keeps an inspector-assigned quiz list object and course id; OpenQuizList opens that course's
+ * quiz list through the QuizChair on the quiz list object.
  */
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -23,5 +23,6 @@ public class TriggerQuizList : MonoBehaviour
 
     public void OpenQuizList()
     {
+        quizList.GetComponent<QuizChair>().showAllQuizzes(courseID);
     }
 }

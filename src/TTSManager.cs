@@ -1,0 +1,8 @@
+/*
+ * The text-to-speech component that ChatManager holds; ChatManager calls none of its members.
+ */
+using UnityEngine;
+
+public class TTSManager : MonoBehaviour
+{
+}
