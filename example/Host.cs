@@ -13,7 +13,7 @@ using Vuplex.WebView;
 
 public sealed class Host : IDisposable
 {
-    public const string Usage = "commands: click NAME | type NAME TEXT | key KEY | page NAME JSON | open NAME URL | enter NAME | leave NAME | join | drop ID | wait SECONDS | show NAME | quit";
+    public const string Usage = "commands (NAME#N: the Nth object named NAME): click NAME | type NAME TEXT | key KEY | page NAME JSON | open NAME URL | enter NAME | leave NAME | join | drop ID | wait SECONDS | show NAME | quit";
     private const float FrameSeconds = 1f / 60f;
 
     public Host(string persistentDataPath)
@@ -100,20 +100,30 @@ public sealed class Host : IDisposable
         }
     }
 
-    // An active object by name, else (for a click) the clickable object showing that text, else a
-    // hidden object by name.
+    // An active object by name (NAME#N: the Nth of that name), else (for a click) the clickable
+    // object showing that text, else a hidden object by name.
     public static GameObject Find(string name, bool byText = false)
     {
-        GameObject found = GameObject.Find(name);
+        string[] nameAndIndex = name.Split('#');
+        bool indexed = nameAndIndex.Length == 2 && int.TryParse(nameAndIndex[1], out int number);
+        GameObject found = PlayerLoop.AllObjects().Where(o => o.activeInHierarchy && o.name == (indexed ? nameAndIndex[0] : name))
+            .ElementAtOrDefault(indexed ? int.Parse(nameAndIndex[1]) - 1 : 0);
         if (found == null && byText)
         {
-            Transform shown = PlayerLoop.AllObjects().Where(o => o.activeInHierarchy)
-                .FirstOrDefault(o => o.GetComponent<TMP_Text>()?.text == name)?.transform;
-            for (; shown != null && shown.GetComponent<IPointerClickHandler>() == null; shown = shown.parent) { }
-            found = shown?.gameObject;
+            found = PlayerLoop.AllObjects().Where(o => o.activeInHierarchy && o.GetComponent<TMP_Text>()?.text == name)
+                .Select(Clickable).FirstOrDefault(o => o != null);
         }
         return found ?? PlayerLoop.AllObjects().FirstOrDefault(o => o.name == name)
             ?? throw new ArgumentException("no object named " + name);
+    }
+
+    private static GameObject Clickable(GameObject shown)
+    {
+        for (Transform transform = shown.transform; transform != null; transform = transform.parent)
+        {
+            if (transform.GetComponent<IPointerClickHandler>() != null) return transform.gameObject;
+        }
+        return null;
     }
 
     private static void Show(Transform transform, string indent)
@@ -123,6 +133,11 @@ public sealed class Host : IDisposable
         if (transform.GetComponent<TMP_InputField>() is TMP_InputField input) line += " [" + input.text + "]" + (input.isFocused ? " (focused)" : "");
         if (transform.GetComponent<BaseWebViewPrefab>() is BaseWebViewPrefab webView) line += " <" + webView.WebView.Url + ">";
         if (transform.GetComponent<UnityEngine.UI.Button>() is UnityEngine.UI.Button button && !button.interactable) line += " (disabled)";
+        if (transform.GetComponent<Animator>()?.playingState is string state) line += " (playing " + state + ")";
+        Vector3 angles = transform.localEulerAngles;
+        if (angles.x != 0 || angles.y != 0 || angles.z != 0) line += " rotation " + angles;
+        Vector3 position = transform.localPosition;
+        if (position.x != 0 || position.y != 0 || position.z != 0) line += " position " + position;
         Console.WriteLine(line);
         foreach (Transform child in transform)
         {

@@ -15,7 +15,14 @@ public static class Program
         while ((line = Console.ReadLine()) != null)
         {
             Console.WriteLine("> " + line);
-            if (!host.Execute(line)) break;
+            try
+            {
+                if (!host.Execute(line)) break;
+            }
+            catch (Exception exception) when (exception is ArgumentException || exception is FormatException || exception is NullReferenceException)
+            {
+                Console.WriteLine("cannot do that: " + exception.Message);
+            }
         }
     }
 }
