@@ -44,7 +44,11 @@ public abstract class CampusTest : IDisposable
     }
 
     // The scene's object of that name, as the typed commands find it; the scene starts first.
-    protected GameObject Find(string name) => Host == null ? null : global::Host.Find(name);
+    protected GameObject Find(string name)
+    {
+        _ = Host;
+        return global::Host.Find(name);
+    }
 
     protected string Text(string name) => Find(name).GetComponent<TMP_Text>().text;
 

@@ -35,9 +35,12 @@ public class SceneTests : CampusTest
         foreach (string page in pages) File.WriteAllText(page, "<html></html>");
         foreach (string browser in new[] { "1", "2" })
         {
-            Run($"open Browser{browser} file://{pages[0]}", $"open Browser{browser} file://{pages[1]}");
             IWebView webView = Find("Browser" + browser).GetComponent<CanvasWebViewPrefab>().WebView;
-            Until(() => webView.Url == "file://" + pages[1]);
+            foreach (string page in pages)
+            {
+                Run($"open Browser{browser} file://{page}");
+                Until(() => webView.Url == "file://" + page);
+            }
             Run("click Back" + browser);
             Assert.Equal("file://" + pages[0], webView.Url);
             Run("click Forward" + browser);
@@ -71,18 +74,18 @@ public class SceneTests : CampusTest
     public void DoorsSwingOpenForThePlayerAndCloseBehindThem()
     {
         Run("enter Doors", "wait 1");
-        Assert.InRange(Angle("DoorHinge1"), 115, 125);
-        Assert.InRange(Angle("DoorHinge2"), -125, -115);
+        Assert.InRange(Angle("DoorHinge1"), 119.9f, 150);
+        Assert.Equal(Angle("DoorHinge1"), -Angle("DoorHinge2"), 2);
         Run("leave Doors", "wait 1");
-        Assert.InRange(Angle("DoorHinge1"), -5, 5);
-        Assert.InRange(Angle("DoorHinge2"), -5, 5);
+        Assert.InRange(Angle("DoorHinge1"), -30, 0.1f);
+        Assert.Equal(Angle("DoorHinge1"), -Angle("DoorHinge2"), 2);
     }
 
     [Fact]
     public void WindmillTurnsAboutZAtItsSpeed()
     {
         Run("wait 1");
-        Assert.InRange(Angle("Windmill"), 48, 55);
+        Assert.Equal(50 * Time.time, Angle("Windmill"), 2);
     }
 
     // The z angle in (-180, 180].

@@ -12,6 +12,7 @@ public class SignInAndFsilsTests : CampusTest
     public void SignInFromTheLoginPageSetsTheUserAndFetchesTheWebToken()
     {
         Assert.Contains("window.vuplex.postMessage", ((HeadlessWebView)Find("LoginWebView").GetComponent<CanvasWebViewPrefab>().WebView).Html);
+        Run("join");
         SignIn("student1", "learn101");
         Assert.Equal(101, Find("QuizBoard").GetComponent<httpRequest>().getUserSysID());
         Assert.Equal("student1", User.getUserName());
@@ -20,7 +21,7 @@ public class SignInAndFsilsTests : CampusTest
         Assert.NotEmpty(User.getWebToken());
         Assert.False(Find("LoginPanel").activeSelf);
         Assert.False(Find("LoginWebView").activeSelf);
-        Assert.Equal(new[] { "student1" }, Find("NetworkManager").GetComponent<MyNetworkManager>().GetConnectedUsers().uNames);
+        Assert.Equal(new[] { "student1", "User_1" }, Find("NetworkManager").GetComponent<MyNetworkManager>().GetConnectedUsers().uNames);
     }
 
     [Fact]

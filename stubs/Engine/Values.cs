@@ -85,7 +85,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
     }
 
-    public enum KeyCode { None, Tab, Return, Escape, Space, A, D, S, W, UpArrow, DownArrow, LeftArrow, RightArrow }
+    public enum KeyCode { Tab, Return, A, D, S, W }
 
     public static class Input
     {

@@ -52,6 +52,7 @@ namespace Vuplex.WebView
         private static readonly HttpClient client = new HttpClient();
         private readonly List<string> history = new List<string>();
         private int current = -1;
+        private int loads;
         private bool downloadsEnabled;
 
         public string Url => current < 0 ? null : history[current];
@@ -73,6 +74,7 @@ namespace Vuplex.WebView
 
         public async void LoadUrl(string url)
         {
+            int load = ++loads;
             if (!downloadsEnabled)
             {
                 Navigate(url);
@@ -99,6 +101,10 @@ namespace Vuplex.WebView
             {
                 Debug.LogWarning("Page failed to load: " + url + ": " + exception.Message);
                 return;
+            }
+            if (load != loads)
+            {
+                return; // a later load replaced this one
             }
             if (contentType == "text/html")
             {
