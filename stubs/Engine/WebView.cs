@@ -69,6 +69,7 @@ namespace Vuplex.WebView
         public void LoadHtml(string html)
         {
             Html = html;
+            loads++;
             Navigate("about:blank");
         }
 
