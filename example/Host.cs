@@ -77,7 +77,9 @@ public sealed class Host : IDisposable
                 Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture));
                 return true;
             case "show":
-                Show(Find(rest).transform, "");
+                GameObject shown = Find(rest);
+                if (!shown.activeInHierarchy) Console.WriteLine("(hidden)");
+                Show(shown.transform, "");
                 return true;
             default:
                 Console.WriteLine(Usage);

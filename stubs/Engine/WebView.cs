@@ -1,6 +1,6 @@
 // Stand-in for the Vuplex 3D WebView plug-in: a browser without rendering or scripts. It keeps a
 // URL history, takes HTML, lets the host make the shown page post a message, and, with downloads
-// on, downloads a response that is not HTML (http, https or file) to a temporary file.
+// on, downloads a found response that is not HTML (http, https or file) to a temporary file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,6 +83,7 @@ namespace Vuplex.WebView
             }
             byte[] body;
             string contentType;
+            bool found = true;
             try
             {
                 var uri = new Uri(url);
@@ -94,6 +95,7 @@ namespace Vuplex.WebView
                 else
                 {
                     using HttpResponseMessage response = await client.GetAsync(uri);
+                    found = response.IsSuccessStatusCode;
                     body = await response.Content.ReadAsByteArrayAsync();
                     contentType = response.Content.Headers.ContentType?.MediaType ?? "";
                 }
@@ -107,7 +109,7 @@ namespace Vuplex.WebView
             {
                 return; // a later load replaced this one
             }
-            if (contentType == "text/html")
+            if (contentType == "text/html" || !found)
             {
                 Navigate(url);
                 return;
