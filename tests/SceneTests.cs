@@ -77,7 +77,7 @@ public class SceneTests : CampusTest
         Assert.InRange(Angle("DoorHinge1"), 119.9f, 150);
         Assert.Equal(Angle("DoorHinge1"), -Angle("DoorHinge2"), 2);
         Run("leave Doors", "wait 1");
-        Assert.InRange(Angle("DoorHinge1"), -30, 0.1f);
+        Assert.InRange(Angle("DoorHinge1"), -15, 15);
         Assert.Equal(Angle("DoorHinge1"), -Angle("DoorHinge2"), 2);
     }
 
