@@ -50,11 +50,17 @@ public class QuizAndFileTests : CampusTest
     }
 
     [Fact]
-    public void ABadTokenFindsNoQuizzes()
+    public void ABadTokenFindsNoQuizzesAndTheClosedListFetchesAfreshAfterSignIn()
     {
         Run("click Chair9");
         Until(() => Texts("QuizListContent").Length > 0);
         Assert.Equal(new[] { "No Quizzes Found" }, Texts("QuizListContent"));
+        Run("click QuizListClose");
+        Assert.False(Find("QuizList").activeSelf);
+        SignIn("student1", "learn101");
+        Run("click Chair9");
+        Until(() => Texts("QuizListContent").Contains("Nutrients Quiz"));
+        Assert.Equal(new[] { "Food Safety Quiz", "Nutrients Quiz" }, Texts("QuizListContent"));
     }
 
     [Fact]
