@@ -182,6 +182,11 @@ public class AIPreAssessment : NetworkBehaviour
             return;
         }
 
+        // The user id and admin flag the sender's connection signed in with stand, not the ones it sent.
+        int signedInUserId = UserDataScript.GetSignedInUserId(sender);
+        userId = signedInUserId > 0 ? signedInUserId.ToString() : string.Empty;
+        adminStr = UserDataScript.GetSignedInAdmin(sender);
+
         if (string.IsNullOrWhiteSpace(prompt))
         {
             TargetReceivePreAssessmentError(sender, "Prompt cannot be empty.");

@@ -213,6 +213,10 @@ public class AIPrompt_Tutor : NetworkBehaviour {
             return;
         }
 
+        // The user id and admin flag the sender's connection signed in with stand, not the ones it sent.
+        userIDVal = userDataScript.GetSignedInUserId(sender);
+        Admin = userDataScript.GetSignedInAdmin(sender);
+
         if (string.IsNullOrWhiteSpace(prompt)) {
             TargetReceiveAiError(sender, "Prompt cannot be empty.");
             return;
@@ -250,6 +254,8 @@ public class AIPrompt_Tutor : NetworkBehaviour {
             Debug.LogWarning("AIPrompt_Tutor: sender connection was null.");
             return;
         }
+
+        userIDVal = userDataScript.GetSignedInUserId(sender);
 
         if (!TryGetSessionUserId(userIDVal, sender, out string sessionUserId)) {
             TargetReceiveAiError(sender, "A valid user id is required before starting a new tutor conversation.");
@@ -738,6 +744,8 @@ public class AIPrompt_Tutor : NetworkBehaviour {
             return;
         }
 
+        userIDVal = userDataScript.GetSignedInUserId(sender);
+
         if (!TryGetSessionUserId(userIDVal, sender, out string sessionUserId)) {
             TargetReceiveAiError(sender, "A valid user id is required before loading a tutor conversation.");
             return;
@@ -836,6 +844,10 @@ public class AIPrompt_Tutor : NetworkBehaviour {
             return;
         }
 
+        if (!IsAdminSender(sender)) {
+            return;
+        }
+
         List<AdminTutorUserSummary> users = GetAdminTutorUsers();
         AdminTutorUserListPayload payload = new AdminTutorUserListPayload {
             Users = users
@@ -849,6 +861,10 @@ public class AIPrompt_Tutor : NetworkBehaviour {
     private void CmdRequestAdminConversationSummaries(string userId, NetworkConnectionToClient sender = null) {
         if (sender == null) {
             Debug.LogWarning("[AIPrompt_Tutor] CmdRequestAdminConversationSummaries received a null sender.");
+            return;
+        }
+
+        if (!IsAdminSender(sender)) {
             return;
         }
 
@@ -870,12 +886,26 @@ public class AIPrompt_Tutor : NetworkBehaviour {
             return;
         }
 
+        if (!IsAdminSender(sender)) {
+            return;
+        }
+
         AdminConversationThreadPayload payload = GetAdminConversationThread(userId, conversationId);
         string payloadJson = payload != null ? JsonConvert.SerializeObject(payload) : string.Empty;
 
         Debug.Log($"[AIPrompt_Tutor] CmdRequestAdminConversationThread returning thread for userId='{userId}', " +
             $"conversationId='{conversationId}' to connection {sender.connectionId}. Found='{payload != null}'.");
         TargetReceiveAdminConversationThread(sender, payloadJson);
+    }
+
+    // Only a connection that signed in as an administrator may read other users' conversations.
+    private bool IsAdminSender(NetworkConnectionToClient sender) {
+        if (string.Equals(userDataScript.GetSignedInAdmin(sender), "true", StringComparison.OrdinalIgnoreCase)) {
+            return true;
+        }
+
+        Debug.LogWarning($"{AdminLogPrefix} connection {sender.connectionId} is not signed in as an administrator.");
+        return false;
     }
 
     [TargetRpc]

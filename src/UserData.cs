@@ -1,8 +1,10 @@
 /*
  * Keeps the signed-in user's name, email, admin flag and web token for the other scripts. The
  * server tells each client its connection id through SendConnID; when the client's name is set,
- * the server learns it under that id, keeps it, and has MyNetworkManager rename the connection's
- * record. RemoveName drops an id's name when its connection goes.
+ * the server learns it under the sending connection's id, keeps it, and has MyNetworkManager
+ * rename the connection's record. SendSignIn tells the server the user id and admin flag the
+ * connection signed in with, which the server's commands read through GetSignedInUserId and
+ * GetSignedInAdmin. RemoveName drops an id's records when its connection goes.
  */
 using System.Collections.Generic;
 using Mirror;
@@ -16,13 +18,15 @@ public class UserData : NetworkBehaviour
     private string isAdmin = "";
     private string webToken = "";
     private int connID;
-    // Server-side: the user name of each connection id.
+    // Server-side: the user name, user id and admin flag of each connection id.
     private readonly Dictionary<int, string> userNames = new Dictionary<int, string>();
+    private readonly Dictionary<int, int> userIds = new Dictionary<int, int>();
+    private readonly Dictionary<int, string> admins = new Dictionary<int, string>();
 
     public void setUserName(string name)
     {
         userName = name;
-        CmdSetUserName(connID, name);
+        CmdSetUserName(name);
     }
 
     public string getUserName()
@@ -73,15 +77,40 @@ public class UserData : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdSetUserName(int id, string name)
+    private void CmdSetUserName(string name, NetworkConnectionToClient sender = null)
     {
-        userNames[id] = name;
-        networkManagerScript.UpdateUserUsername(id, name);
+        userNames[sender.connectionId] = name;
+        networkManagerScript.UpdateUserUsername(sender.connectionId, name);
+    }
+
+    public void SendSignIn(int userId)
+    {
+        CmdSetSignIn(userId, isAdmin);
+    }
+
+    [Command(requiresAuthority = false)]
+    private void CmdSetSignIn(int userId, string admin, NetworkConnectionToClient sender = null)
+    {
+        userIds[sender.connectionId] = userId;
+        admins[sender.connectionId] = admin;
+    }
+
+    // Server-side: what the connection signed in with; 0 and "" before it signs in.
+    public int GetSignedInUserId(NetworkConnectionToClient conn)
+    {
+        return userIds.GetValueOrDefault(conn.connectionId);
+    }
+
+    public string GetSignedInAdmin(NetworkConnectionToClient conn)
+    {
+        return admins.GetValueOrDefault(conn.connectionId, "");
     }
 
     public void RemoveName(int id)
     {
         userNames.Remove(id);
+        userIds.Remove(id);
+        admins.Remove(id);
         Debug.Log("removed the name of connection " + id);
     }
 }

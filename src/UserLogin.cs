@@ -150,6 +150,8 @@ public class UserLogin : MonoBehaviour
                 {
                     userDataScript.SetAdmin(user.isAdministrator);
                 }
+                // the server keeps this connection's user id and admin flag for its commands
+                userDataScript.SendSignIn(user.user_id);
 
                 //log the user in
                 LoginPanel.SetActive(false);

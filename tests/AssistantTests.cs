@@ -117,10 +117,13 @@ public class AssistantTests : CampusTest
         OpenTutor("student2", "learn102");
         Run("type TutorInput what is nutrition?", "click TutorSend");
         Until(() => Texts("TutorContent").Length == 2);
+        SignIn("student1", "learn101");
+        Run("click AdminTutorBtn", "click AdminStudentsBtn", "wait 0.1");
+        Assert.Empty(Texts("AdminUsers"));
         SignIn("admin", "admin-pass");
         Run("type TutorInput hello", "click TutorSend");
         Until(() => Texts("TutorContent").Length == 4);
-        Run("click AdminTutorBtn", "click AdminStudentsBtn");
+        Run("click AdminStudentsBtn", "click AdminStudentsBtn");
         Assert.Equal(new[] { "student2" }, Texts("AdminUsers"));
         Run("click student2");
         string conversation = Texts("AdminConversations").Single();
@@ -136,16 +139,19 @@ public class AssistantTests : CampusTest
     public void PreAssessmentPollsUntilReadyThenScoresTheAnswers()
     {
         Time.timeScale = 30;
-        OpenTutor("student2", "learn102");
+        OpenTutor("admin", "admin-pass");
         Run("click PreToggle");
         Assert.True(Find("PreViewport").activeSelf);
         Assert.Equal("Back to Tutor", Text("PreToggleText"));
         Until(() => Texts("PreContent").Length == 2);
         Assert.Equal("Your pre-assessment is being generated.", Texts("PreContent")[1]);
+        SignIn("student2", "learn102");
         Until(() => Texts("PreContent").Length == 3);
         Assert.StartsWith("Your pre-assessment is ready.", Texts("PreContent")[2]);
+        int from = Output.Length;
         Run("type PreInput 1 b 2 a 3 a", "click PreSend");
         Until(() => Texts("PreContent").Length == 5);
         Assert.Equal("You answered 2 of 3 correctly.", Texts("PreContent")[4]);
+        Assert.Contains("userid: 102\nisAdministrator: false", Output.Substring(from));
     }
 }
