@@ -3,9 +3,9 @@
  * of ConnectedUser records with one entry per client connection. OnServerConnect adds a record
  * with a placeholder name, UpdateUserUsername later replaces that name, and the list is emptied
  * whenever the server starts or stops. When a client asks for a player, a named player object is
- * spawned and its connection id is sent through UserData. On disconnect, UserData is told to drop
- * that id's name. GetConnectedUsers and PrintConnectedUsers read the list for other code and for
- * logs.
+ * spawned and its connection id is sent through UserData. On disconnect, the connection's record
+ * goes and UserData is told to drop that id's name. GetConnectedUsers and PrintConnectedUsers
+ * read the list for other code and for logs.
  */
 using System.Linq;
 using System.Collections.Generic;
@@ -123,8 +123,9 @@ public override void OnStartServer()
 
     public override void OnServerDisconnect(NetworkConnectionToClient conn)
     {
-        // UserData drops the name while the connection is still open; base then does Mirror's
-        // default cleanup, which destroys the connection's player object.
+        // The record and UserData's name go while the connection is still open; base then does
+        // Mirror's default cleanup, which destroys the connection's player object.
+        ConnectedUsers.RemoveAll(u => u.ConnectionId == conn.connectionId);
         userDataScript.RemoveName(conn.connectionId);
         base.OnServerDisconnect(conn);
     }

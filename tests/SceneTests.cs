@@ -24,6 +24,7 @@ public class SceneTests : CampusTest
         Assert.Equal(1, Find("Player_1").GetComponent<GetConnData>().GetConnectionID());
         Run("drop 1");
         Assert.Contains("removed the name of connection 1", Output);
+        Assert.Equal(new[] { "User_0" }, Manager.GetConnectedUsers().uNames);
         Assert.DoesNotContain(PlayerLoop.AllObjects(), o => o.name == "Player_1");
     }
 
