@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
@@ -78,6 +79,8 @@ public class ChatManager : MonoBehaviour
     }
 
     private static readonly HttpClient client = new HttpClient();
+    // One message at a time: a message sent while an earlier run is going waits for it to end.
+    private readonly SemaphoreSlim sendGate = new SemaphoreSlim(1, 1);
 
     // ─── Main Loop ───────────────────────────────────────────────────────────
     private void Update()
@@ -142,6 +145,7 @@ public class ChatManager : MonoBehaviour
         bool isInitial = string.IsNullOrEmpty(userMessage);
         Debug.Log($"[ChatManager] ▶️ SendMessage called; initial={isInitial}; msg='{userMessage}'");
 
+        await sendGate.WaitAsync();
         try
         {
             client.DefaultRequestHeaders.Authorization =
@@ -197,7 +201,7 @@ public class ChatManager : MonoBehaviour
             while (status == "in_progress" || status == "queued");
 
             // ── 5) Error handling ──────────────────────────────────────────────
-            if (status == "failed")
+            if (status != "completed")
             {
                 SendMessageToChat("Dalnovio: Assistant run failed.", Message.MessageType.botMessage);
                 return "Error";
@@ -234,6 +238,10 @@ public class ChatManager : MonoBehaviour
             Debug.LogException(ex);
             SendMessageToChat("Dalnovio: Error: " + ex.GetType().Name + ": " + ex.Message, Message.MessageType.botMessage);
             return "Error";
+        }
+        finally
+        {
+            sendGate.Release();
         }
     }
 

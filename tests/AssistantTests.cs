@@ -25,9 +25,11 @@ public class AssistantTests : CampusTest
         Assert.StartsWith("Dalnovio: Hello!", Texts("ChatContent")[0]);
         Run("type ChatBox what about food safety?", "key Return");
         Assert.Equal("", Find("ChatBox").GetComponent<TMP_InputField>().text);
-        Until(() => Texts("ChatContent").Length == 3);
-        Assert.Equal("You: what about food safety?", Texts("ChatContent")[1]);
-        Assert.StartsWith("Dalnovio: Food safety keeps food free of germs", Texts("ChatContent")[2]);
+        Run("type ChatBox and budgets?", "key Return");
+        Until(() => Texts("ChatContent").Length == 5);
+        Assert.Equal(new[] { "You: what about food safety?", "You: and budgets?" }, Texts("ChatContent")[1..3]);
+        Assert.StartsWith("Dalnovio: Food safety keeps food free of germs", Texts("ChatContent")[3]);
+        Assert.StartsWith("Dalnovio: A budget plans", Texts("ChatContent")[4]);
     }
 
     [Fact]
