@@ -395,6 +395,7 @@ public class AIPrompt_Tutor : NetworkBehaviour {
 
                 if (request.result != UnityWebRequest.Result.Success) {
                     Debug.LogError($"Assessment status request failed ({request.responseCode}): {request.error}\n{request.downloadHandler.text}");
+                    TargetReceiveAiError(target, $"Assessment status request failed ({request.responseCode}): {request.error}");
                     yield break;
                 }
 
@@ -404,6 +405,7 @@ public class AIPrompt_Tutor : NetworkBehaviour {
                     statusValue = parsed["status"]?.ToString() ?? string.Empty;
                 } catch {
                     Debug.LogError("Failed to parse assessment status response JSON.");
+                    TargetReceiveAiError(target, "Failed to parse assessment status response JSON.");
                     yield break;
                 }
 

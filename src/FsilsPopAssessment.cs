@@ -223,7 +223,7 @@ public class FsilsPopAssessment : MonoBehaviour
             return;
         }
 
-        ResetPagedQuestions();
+        ClearAssessmentContent();
 
         Transform questionParent = ContentTransform != null ? ContentTransform : AssessmentContentObj.transform;
 

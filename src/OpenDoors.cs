@@ -29,7 +29,7 @@ public class OpenDoors : MonoBehaviour
     private void Update()
     {   
        
-        if (isPlayerNearby && !isDoorOpen) 
+        if (isPlayerNearby && rotationProgress < 1f) 
         {
             doorHinge1.transform.Rotate(0, 0, openSpeed * Time.deltaTime * this.rotationDegrees, Space.Self);
             doorHinge2.transform.Rotate(0, 0, -openSpeed * Time.deltaTime * this.rotationDegrees, Space.Self);
@@ -43,7 +43,7 @@ public class OpenDoors : MonoBehaviour
             }
             
         } 
-        else if(!isPlayerNearby && isDoorOpen)
+        else if(!isPlayerNearby && rotationProgress > 0f)
         {   
             doorHinge1.transform.Rotate(0, 0, -openSpeed * Time.deltaTime * this.rotationDegrees, Space.Self);
             doorHinge2.transform.Rotate(0, 0, openSpeed * Time.deltaTime * this.rotationDegrees, Space.Self);

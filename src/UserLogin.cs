@@ -104,7 +104,7 @@ public class UserLogin : MonoBehaviour
 
             Debug.Log("url: " + loginUrl);
 
-            UnityWebRequest www = new UnityWebRequest(loginUrl, "POST");
+            using UnityWebRequest www = new UnityWebRequest(loginUrl, "POST");
 
             byte[] bodyRaw = new System.Text.UTF8Encoding().GetBytes(jsonData);
             www.uploadHandler = (UploadHandler)new UploadHandlerRaw(bodyRaw);
@@ -172,7 +172,7 @@ public class UserLogin : MonoBehaviour
 
         string jsonData = JsonUtility.ToJson(payload);
 
-        UnityWebRequest www = new UnityWebRequest(apiUrl, "POST");
+        using UnityWebRequest www = new UnityWebRequest(apiUrl, "POST");
         byte[] bodyRaw = new System.Text.UTF8Encoding().GetBytes(jsonData);
         www.uploadHandler = (UploadHandler)new UploadHandlerRaw(bodyRaw);
         www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
