@@ -17,7 +17,6 @@ public class UserData : NetworkBehaviour
     private string userEmail = "";
     private string isAdmin = "";
     private string webToken = "";
-    private int connID;
     // Server-side: the user name, user id and admin flag of each connection id.
     private readonly Dictionary<int, string> userNames = new Dictionary<int, string>();
     private readonly Dictionary<int, int> userIds = new Dictionary<int, int>();
@@ -72,7 +71,6 @@ public class UserData : NetworkBehaviour
     [TargetRpc]
     private void TargetSetConnID(NetworkConnection target, int id)
     {
-        connID = id;
         Debug.Log("connection id received: " + id);
     }
 
