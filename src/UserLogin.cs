@@ -53,7 +53,7 @@ public class UserLogin : MonoBehaviour
         password_ = password;
 	}
 
-    private System.Collections.IEnumerator FocusUsernameField()
+    private IEnumerator FocusUsernameField()
 	{
 		yield return null; // wait one frame to let UI initialize
 		usernameField.Select();
@@ -91,13 +91,10 @@ public class UserLogin : MonoBehaviour
         if (username_ != "" && password_ != "")
         {
 
-            string envelope_username = username_;
-            string envelope_password = password_;
-
             LoginPayload payload = new LoginPayload
             {
-                username = envelope_username,
-                password = envelope_password
+                username = username_,
+                password = password_
             };
 
             string jsonData = JsonUtility.ToJson(payload);
@@ -107,8 +104,8 @@ public class UserLogin : MonoBehaviour
             using UnityWebRequest www = new UnityWebRequest(loginUrl, "POST");
 
             byte[] bodyRaw = new System.Text.UTF8Encoding().GetBytes(jsonData);
-            www.uploadHandler = (UploadHandler)new UploadHandlerRaw(bodyRaw);
-            www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
+            www.uploadHandler = new UploadHandlerRaw(bodyRaw);
+            www.downloadHandler = new DownloadHandlerBuffer();
 
             www.SetRequestHeader("Content-Type", "application/json");
             www.SetRequestHeader("Authorization", "Bearer " + token);
@@ -174,8 +171,8 @@ public class UserLogin : MonoBehaviour
 
         using UnityWebRequest www = new UnityWebRequest(apiUrl, "POST");
         byte[] bodyRaw = new System.Text.UTF8Encoding().GetBytes(jsonData);
-        www.uploadHandler = (UploadHandler)new UploadHandlerRaw(bodyRaw);
-        www.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
+        www.uploadHandler = new UploadHandlerRaw(bodyRaw);
+        www.downloadHandler = new DownloadHandlerBuffer();
 
         www.SetRequestHeader("Content-Type", "application/json");
         www.SetRequestHeader("Authorization", "Bearer " + token);
