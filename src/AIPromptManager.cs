@@ -134,16 +134,16 @@ public class AIPromptManager : NetworkBehaviour {
         try {
             JObject root = JObject.Parse(json);
 
-            string? outputText = root["output_text"]?.ToString();
+            string outputText = root["output_text"]?.ToString();
             if (!string.IsNullOrEmpty(outputText)) {
                 return outputText;
             }
 
-            JArray? outputContent = root["output"]?[0]?["content"] as JArray;
+            JArray outputContent = root["output"]?[0]?["content"] as JArray;
             if (outputContent != null) {
                 List<string> textParts = new List<string>();
                 foreach (JToken c in outputContent) {
-                    string? text = c["text"]?.ToString();
+                    string text = c["text"]?.ToString();
                     if (!string.IsNullOrWhiteSpace(text)) {
                         textParts.Add(text.Trim());
                     }

@@ -149,7 +149,7 @@ public class ChatManager : MonoBehaviour
         try
         {
             client.DefaultRequestHeaders.Authorization =
-                new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiKey);
+                new AuthenticationHeaderValue("Bearer", apiKey);
             if (!client.DefaultRequestHeaders.Contains("OpenAI-Beta"))
                 client.DefaultRequestHeaders.Add("OpenAI-Beta", "assistants=v2");
 
