@@ -200,9 +200,9 @@ public class FsilsPopAssessment : MonoBehaviour
     }
 
     private void processAssessmentData(JObject AssessmentData) {
-        string Question_Text = "questiontext";
+        string questionTextKey = "questiontext";
         if(gradeLevel != "") {
-            Question_Text = "question_text";
+            questionTextKey = "question_text";
         }
 
         if (AssessmentData == null) {
@@ -235,8 +235,8 @@ public class FsilsPopAssessment : MonoBehaviour
             }
 
             GameObject questionCardObject = Instantiate(QuestionPrefab, questionParent);
-            AssessmentQuest questionQPrefab = questionCardObject.GetComponent<AssessmentQuest>();
-            if (questionQPrefab == null)
+            AssessmentQuest questionCard = questionCardObject.GetComponent<AssessmentQuest>();
+            if (questionCard == null)
             {
                 Debug.LogError("QuestionPrefab is missing an AssessmentQuest or AssessmentQuestion component.");
                 Destroy(questionCardObject);
@@ -244,14 +244,14 @@ public class FsilsPopAssessment : MonoBehaviour
             }
 
             string questionTitle = SanitizeApiText(questionObject.Value<string>("name"));
-            string questionText = SanitizeApiText(questionObject.Value<string>(Question_Text));
+            string questionText = SanitizeApiText(questionObject.Value<string>(questionTextKey));
             string answerAText = SanitizeApiText(questionObject.Value<string>("answerA"));
             string answerBText = SanitizeApiText(questionObject.Value<string>("answerB"));
 
-            if (questionQPrefab != null)
+            if (questionCard != null)
             {
-                questionQPrefab.PopulateQuestion(questionTitle, questionText, answerAText, answerBText);
-                assessmentQuestQuestions.Add(questionQPrefab);
+                questionCard.PopulateQuestion(questionTitle, questionText, answerAText, answerBText);
+                assessmentQuestQuestions.Add(questionCard);
                 questionCardObject.SetActive(false);
             }
         }
